@@ -288,3 +288,65 @@ internal sealed class PillButton : Button {
         TextRenderer.DrawText(e.Graphics,Text,Font,ClientRectangle,Enabled?ForeColor:Color.FromArgb(137,137,154),flags);
     }
 }
+
+// The Shell's link object, made through COM. Install runs on the form's STA worker for it.
+[ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+internal class ShellLink {}
+
+[ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IShellLinkW {
+    // The methods before SetPath are declared only to keep the vtable order. Install calls none
+    // of them, so their buffers and structures are left as plain pointers.
+    void GetPath(IntPtr file,int size,IntPtr findData,uint flags);
+    void GetIDList(out IntPtr list);
+    void SetIDList(IntPtr list);
+    void GetDescription(IntPtr name,int size);
+    void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string name);
+    void GetWorkingDirectory(IntPtr folder,int size);
+    void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string folder);
+    void GetArguments(IntPtr arguments,int size);
+    void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string arguments);
+    void GetHotkey(out short hotkey);
+    void SetHotkey(short hotkey);
+    void GetShowCmd(out int showCommand);
+    void SetShowCmd(int showCommand);
+    void GetIconLocation(IntPtr iconPath,int size,out int index);
+    void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string iconPath,int index);
+    void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string relativePath,int reserved);
+    void Resolve(IntPtr window,int flags);
+    void SetPath([MarshalAs(UnmanagedType.LPWStr)] string file);
+}
+
+internal static class Program {
+    // The per-user programs folder needs no administrator rights.
+    internal static readonly string DefaultFolder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","Vanta");
+
+    // STA because Browse opens a FolderBrowserDialog on this thread.
+    [STAThread]
+    private static void Main() {
+        Application.EnableVisualStyles();
+        Application.Run(new SetupForm(DefaultFolder,Install));
+    }
+
+    // Runs on the form's worker thread. A throw reaches the form and shows in its status line.
+    internal static void Install(string folder,bool startMenu,bool desktop) {
+        Directory.CreateDirectory(folder);
+        string launcher=Path.Combine(folder,"Vanta.exe");
+        using (Stream source=Assembly.GetExecutingAssembly().GetManifestResourceStream("launcher"))
+        using (FileStream target=File.Create(launcher)) {
+            source.CopyTo(target);
+        }
+        if (startMenu) Shortcut(Environment.GetFolderPath(Environment.SpecialFolder.Programs),launcher,folder);
+        if (desktop) Shortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),launcher,folder);
+    }
+
+    private static void Shortcut(string directory,string launcher,string folder) {
+        IShellLinkW link=(IShellLinkW)new ShellLink();
+        try {
+            link.SetPath(launcher); link.SetWorkingDirectory(folder);
+            ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(Path.Combine(directory,"Vanta.lnk"),true);
+        } finally {
+            Marshal.ReleaseComObject(link);
+        }
+    }
+}
