@@ -230,8 +230,8 @@ internal sealed class PillButton : Button {
     private static GraphicsPath Capsule(RectangleF bounds){
         // The arc box is min(width, height) on each side, so the ends are full half-circles. A
         // 108x36 button gets 36x36 end arcs joined by 72 px straight edges.
-        GraphicsPath path=new GraphicsPath(); float radius=Math.Min(bounds.Width,bounds.Height);
-        path.AddArc(bounds.X,bounds.Y,radius,radius,90F,180F); path.AddArc(bounds.Right-radius,bounds.Y,radius,radius,270F,180F); path.CloseFigure(); return path; }
+        GraphicsPath path=new GraphicsPath(); float diameter=Math.Min(bounds.Width,bounds.Height);
+        path.AddArc(bounds.X,bounds.Y,diameter,diameter,90F,180F); path.AddArc(bounds.Right-diameter,bounds.Y,diameter,diameter,270F,180F); path.CloseFigure(); return path; }
     protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e);
         if (Width<=0 || Height<=0) return;
         // The new Region clips clicks and painting to the capsule. The old one is disposed only
