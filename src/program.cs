@@ -38,9 +38,9 @@ internal sealed class SetupForm : Form {
         int preference=1;
         // Ask for attribute 20 first. A nonzero return is a failed HRESULT, and only then is the
         // same value sent as attribute 19. The second result is ignored, so if both fail the
-        // window keeps its default frame. Size 4 is sizeof(int).
-        if (DwmSetWindowAttribute(Handle,20,ref preference,4)!=0) {
-            DwmSetWindowAttribute(Handle,19,ref preference,4);
+        // window keeps its default frame.
+        if (DwmSetWindowAttribute(Handle,20,ref preference,sizeof(int))!=0) {
+            DwmSetWindowAttribute(Handle,19,ref preference,sizeof(int));
         }
     }
 
