@@ -88,7 +88,7 @@ internal sealed class SetupForm : Form {
         TableLayoutPanel top=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,Margin=Padding.Empty};
         top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100F));
         top.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,120F));
-        FlowLayoutPanel leftBrand=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=new Padding(0,0,0,0)};
+        FlowLayoutPanel leftBrand=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=Padding.Empty};
         leftBrand.Controls.Add(Artwork("brand-lockup",new Size(270,40),"Vanta"));
         leftBrand.Controls.Add(new Label{Text="1.0.0-beta.6",AutoSize=true,ForeColor=Muted,Margin=new Padding(0,10,0,0)});
         top.Controls.Add(leftBrand,0,0);
